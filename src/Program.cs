@@ -1,0 +1,142 @@
+using System;
+using System.Linq;
+using System.Management;
+
+namespace i2cpwr
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            string flt = null;
+            bool off = false;
+            bool f = false;
+
+            // Without an argument nothing is changed and only "Failed" is printed.
+            if (args.Count() > 0)
+            {
+                // Only the exact text "0" disables; any other first argument, including "00" or
+                // "false", enables.
+                f = (args[0]=="0")?false: true;
+
+                //
+                // 取得の一例
+                //
+                try
+                {
+                    foreach (ManagementObject d1 in
+                        new ManagementObjectSearcher(@"root\CIMV2",
+                        "SELECT * FROM Win32_PnPEntity " +
+                        "WHERE Description = 'Intel(R) Serial IO I2C Host Controller - A368'").Get())
+                    {
+                        // Builds the id that is matched against MSPower_DeviceEnable.InstanceName:
+                        // the PnP DeviceID plus "_0". If several devices match, the last one wins.
+                        flt = (d1["DeviceID"].ToString() + "_0");
+                    }
+                }
+                catch (ManagementException e)
+                {
+                    System.Console.WriteLine(e.Message);
+                }
+                try
+                {
+                    var s1 = new ManagementObjectSearcher(@"root\WMI",
+                    "SELECT * FROM MSPower_DeviceEnable");
+
+
+                    // If no controller was found, flt is still null, so no instance matches and
+                    // nothing is written.
+                    foreach (ManagementObject d in s1.Get())
+                    {
+                        if (d["InstanceName"].ToString() != flt)
+                        {
+                            continue;
+                        }
+
+                        var options1 = new PutOptions 
+                        {
+                            Type = PutType.CreateOnly,
+                        };
+                        d["Enable"] = f;
+                        d.Put(options1);
+                        break;
+                    }
+
+                    // A fresh query reads Enable back from WMI, so success reflects the stored
+                    // state and not just the value assigned locally.
+                    foreach (ManagementObject d in s1.Get())
+                    {
+                        if (d["InstanceName"].ToString() == flt &&
+                            (bool)d["Enable"] == f)
+                        {
+                            System.Console.WriteLine("Success set Enable = {0}", f);
+                            // Set when either controller reads back the requested state. "Failed"
+                            // appears only when neither did, or when no argument was given.
+                            off = true;
+                            break;
+                        }
+                    }
+                }
+                catch (ManagementException e)
+                {
+                    System.Console.WriteLine(e.Message);
+                }
+
+                try
+                {
+                    foreach (ManagementObject d1 in
+                        new ManagementObjectSearcher(@"root\CIMV2",
+                        "SELECT * FROM Win32_PnPEntity " +
+                        "WHERE Description = 'Intel(R) Serial IO I2C Host Controller - 9DE8'").Get())
+                    {
+                        flt = (d1["DeviceID"].ToString() + "_0");
+                    }
+                }
+                catch (ManagementException e)
+                {
+                    System.Console.WriteLine(e.Message);
+                }
+
+                try
+                {
+                    var s1 = new ManagementObjectSearcher(@"root\WMI",
+                    "SELECT * FROM MSPower_DeviceEnable");
+
+
+                    foreach (ManagementObject d in s1.Get())
+                    {
+                        if (d["InstanceName"].ToString() != flt)
+                        {
+                            continue;
+                        }
+
+                        var options1 = new PutOptions
+                        {
+                            Type = PutType.CreateOnly,
+                        };
+                        d["Enable"] = f;
+                        d.Put(options1);
+                        break;
+                    }
+
+                    foreach (ManagementObject d in s1.Get())
+                    {
+                        if (d["InstanceName"].ToString() == flt &&
+                            (bool)d["Enable"] == f)
+                        {
+                            System.Console.WriteLine("Success set Enable = {0}", f);
+                            off = true;
+                            break;
+                        }
+                    }
+                }
+                catch (ManagementException e)
+                {
+                    System.Console.WriteLine(e.Message);
+                }
+            }
+            if(!off)
+                System.Console.WriteLine("Failed");
+        }
+    }
+}
