@@ -65,7 +65,9 @@ namespace System.Management
             this.properties = properties;
         }
 
-        internal static JsonNode Read() => JsonNode.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("WMI_REPOSITORY")));
+        static string RepositoryFile => Environment.GetEnvironmentVariable("WMI_REPOSITORY");
+
+        internal static JsonNode Read() => JsonNode.Parse(File.ReadAllText(RepositoryFile));
 
         public object this[string name]
         {
@@ -78,7 +80,7 @@ namespace System.Management
         {
             var repository = Read();
             repository[scope][className][index] = properties.DeepClone();
-            File.WriteAllText(Environment.GetEnvironmentVariable("WMI_REPOSITORY"), repository.ToJsonString());
+            File.WriteAllText(RepositoryFile, repository.ToJsonString());
         }
     }
 }
