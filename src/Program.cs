@@ -55,7 +55,7 @@ namespace i2cpwr
 
                         var options1 = new PutOptions 
                         {
-                            Type = PutType.CreateOnly,
+                            Type = PutType.UpdateOnly,
                         };
                         d["Enable"] = f;
                         d.Put(options1);
@@ -112,7 +112,7 @@ namespace i2cpwr
 
                         var options1 = new PutOptions
                         {
-                            Type = PutType.CreateOnly,
+                            Type = PutType.UpdateOnly,
                         };
                         d["Enable"] = f;
                         d.Put(options1);

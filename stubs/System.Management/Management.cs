@@ -13,7 +13,7 @@ namespace System.Management
         public ManagementException(string message) : base(message) { }
     }
 
-    public enum PutType { CreateOnly }
+    public enum PutType { UpdateOnly, CreateOnly }
 
     public class PutOptions
     {
@@ -76,8 +76,11 @@ namespace System.Management
         }
 
         // Writes this instance back in its place, leaving every other instance as it was.
+        // Every instance here was read from the repository, so it exists and cannot be created.
         public void Put(PutOptions options)
         {
+            if (options.Type == PutType.CreateOnly)
+                throw new ManagementException("Already exists");
             var repository = Read();
             repository[scope][className][index] = properties.DeepClone();
             File.WriteAllText(RepositoryFile, repository.ToJsonString());
