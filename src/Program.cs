@@ -9,7 +9,7 @@ namespace i2cpwr
         static void Main(string[] args)
         {
             string flt = null;
-            bool off = false;
+            bool succeeded = false;
             bool f = false;
 
             // Without an argument nothing is changed and only "Failed" is printed.
@@ -72,7 +72,7 @@ namespace i2cpwr
                             System.Console.WriteLine("Success set Enable = {0}", f);
                             // Set when either controller reads back the requested state. "Failed"
                             // appears only when neither did, or when no argument was given.
-                            off = true;
+                            succeeded = true;
                             break;
                         }
                     }
@@ -125,7 +125,7 @@ namespace i2cpwr
                             (bool)d["Enable"] == f)
                         {
                             System.Console.WriteLine("Success set Enable = {0}", f);
-                            off = true;
+                            succeeded = true;
                             break;
                         }
                     }
@@ -135,7 +135,7 @@ namespace i2cpwr
                     System.Console.WriteLine(e.Message);
                 }
             }
-            if(!off)
+            if(!succeeded)
                 System.Console.WriteLine("Failed");
         }
     }
