@@ -8,16 +8,16 @@ namespace i2cpwr
     {
         static void Main(string[] args)
         {
-            string flt = null;
+            string instanceName = null;
             bool succeeded = false;
-            bool f = false;
+            bool enable = false;
 
             // Without an argument nothing is changed and only "Failed" is printed.
             if (args.Count() > 0)
             {
                 // Only the exact text "0" disables; any other first argument, including "00" or
                 // "false", enables.
-                f = (args[0]=="0")?false: true;
+                enable = (args[0]=="0")?false: true;
 
                 //
                 // 取得の一例
@@ -31,7 +31,7 @@ namespace i2cpwr
                     {
                         // Builds the id that is matched against MSPower_DeviceEnable.InstanceName:
                         // the PnP DeviceID plus "_0". If several devices match, the last one wins.
-                        flt = (d1["DeviceID"].ToString() + "_0");
+                        instanceName = (d1["DeviceID"].ToString() + "_0");
                     }
                 }
                 catch (ManagementException e)
@@ -44,11 +44,11 @@ namespace i2cpwr
                     "SELECT * FROM MSPower_DeviceEnable");
 
 
-                    // If no controller was found, flt is still null, so no instance matches and
+                    // If no controller was found, instanceName is still null, so no instance matches and
                     // nothing is written.
                     foreach (ManagementObject d in s1.Get())
                     {
-                        if (d["InstanceName"].ToString() != flt)
+                        if (d["InstanceName"].ToString() != instanceName)
                         {
                             continue;
                         }
@@ -57,7 +57,7 @@ namespace i2cpwr
                         {
                             Type = PutType.UpdateOnly,
                         };
-                        d["Enable"] = f;
+                        d["Enable"] = enable;
                         d.Put(options1);
                         break;
                     }
@@ -66,10 +66,10 @@ namespace i2cpwr
                     // state and not just the value assigned locally.
                     foreach (ManagementObject d in s1.Get())
                     {
-                        if (d["InstanceName"].ToString() == flt &&
-                            (bool)d["Enable"] == f)
+                        if (d["InstanceName"].ToString() == instanceName &&
+                            (bool)d["Enable"] == enable)
                         {
-                            System.Console.WriteLine("Success set Enable = {0}", f);
+                            System.Console.WriteLine("Success set Enable = {0}", enable);
                             // Set when either controller reads back the requested state. "Failed"
                             // appears only when neither did, or when no argument was given.
                             succeeded = true;
@@ -89,7 +89,7 @@ namespace i2cpwr
                         "SELECT * FROM Win32_PnPEntity " +
                         "WHERE Description = 'Intel(R) Serial IO I2C Host Controller - 9DE8'").Get())
                     {
-                        flt = (d1["DeviceID"].ToString() + "_0");
+                        instanceName = (d1["DeviceID"].ToString() + "_0");
                     }
                 }
                 catch (ManagementException e)
@@ -105,7 +105,7 @@ namespace i2cpwr
 
                     foreach (ManagementObject d in s1.Get())
                     {
-                        if (d["InstanceName"].ToString() != flt)
+                        if (d["InstanceName"].ToString() != instanceName)
                         {
                             continue;
                         }
@@ -114,17 +114,17 @@ namespace i2cpwr
                         {
                             Type = PutType.UpdateOnly,
                         };
-                        d["Enable"] = f;
+                        d["Enable"] = enable;
                         d.Put(options1);
                         break;
                     }
 
                     foreach (ManagementObject d in s1.Get())
                     {
-                        if (d["InstanceName"].ToString() == flt &&
-                            (bool)d["Enable"] == f)
+                        if (d["InstanceName"].ToString() == instanceName &&
+                            (bool)d["Enable"] == enable)
                         {
-                            System.Console.WriteLine("Success set Enable = {0}", f);
+                            System.Console.WriteLine("Success set Enable = {0}", enable);
                             succeeded = true;
                             break;
                         }
