@@ -24,14 +24,14 @@ namespace i2cpwr
                 //
                 try
                 {
-                    foreach (ManagementObject d1 in
+                    foreach (ManagementObject device in
                         new ManagementObjectSearcher(@"root\CIMV2",
                         "SELECT * FROM Win32_PnPEntity " +
                         "WHERE Description = 'Intel(R) Serial IO I2C Host Controller - A368'").Get())
                     {
                         // Builds the id that is matched against MSPower_DeviceEnable.InstanceName:
                         // the PnP DeviceID plus "_0". If several devices match, the last one wins.
-                        instanceName = (d1["DeviceID"].ToString() + "_0");
+                        instanceName = (device["DeviceID"].ToString() + "_0");
                     }
                 }
                 catch (ManagementException e)
@@ -40,34 +40,34 @@ namespace i2cpwr
                 }
                 try
                 {
-                    var s1 = new ManagementObjectSearcher(@"root\WMI",
+                    var searcher = new ManagementObjectSearcher(@"root\WMI",
                     "SELECT * FROM MSPower_DeviceEnable");
 
 
                     // If no controller was found, instanceName is still null, so no instance matches and
                     // nothing is written.
-                    foreach (ManagementObject d in s1.Get())
+                    foreach (ManagementObject instance in searcher.Get())
                     {
-                        if (d["InstanceName"].ToString() != instanceName)
+                        if (instance["InstanceName"].ToString() != instanceName)
                         {
                             continue;
                         }
 
-                        var options1 = new PutOptions 
+                        var options = new PutOptions 
                         {
                             Type = PutType.UpdateOnly,
                         };
-                        d["Enable"] = enable;
-                        d.Put(options1);
+                        instance["Enable"] = enable;
+                        instance.Put(options);
                         break;
                     }
 
                     // A fresh query reads Enable back from WMI, so success reflects the stored
                     // state and not just the value assigned locally.
-                    foreach (ManagementObject d in s1.Get())
+                    foreach (ManagementObject instance in searcher.Get())
                     {
-                        if (d["InstanceName"].ToString() == instanceName &&
-                            (bool)d["Enable"] == enable)
+                        if (instance["InstanceName"].ToString() == instanceName &&
+                            (bool)instance["Enable"] == enable)
                         {
                             System.Console.WriteLine("Success set Enable = {0}", enable);
                             // Set when either controller reads back the requested state. "Failed"
@@ -84,12 +84,12 @@ namespace i2cpwr
 
                 try
                 {
-                    foreach (ManagementObject d1 in
+                    foreach (ManagementObject device in
                         new ManagementObjectSearcher(@"root\CIMV2",
                         "SELECT * FROM Win32_PnPEntity " +
                         "WHERE Description = 'Intel(R) Serial IO I2C Host Controller - 9DE8'").Get())
                     {
-                        instanceName = (d1["DeviceID"].ToString() + "_0");
+                        instanceName = (device["DeviceID"].ToString() + "_0");
                     }
                 }
                 catch (ManagementException e)
@@ -99,30 +99,30 @@ namespace i2cpwr
 
                 try
                 {
-                    var s1 = new ManagementObjectSearcher(@"root\WMI",
+                    var searcher = new ManagementObjectSearcher(@"root\WMI",
                     "SELECT * FROM MSPower_DeviceEnable");
 
 
-                    foreach (ManagementObject d in s1.Get())
+                    foreach (ManagementObject instance in searcher.Get())
                     {
-                        if (d["InstanceName"].ToString() != instanceName)
+                        if (instance["InstanceName"].ToString() != instanceName)
                         {
                             continue;
                         }
 
-                        var options1 = new PutOptions
+                        var options = new PutOptions
                         {
                             Type = PutType.UpdateOnly,
                         };
-                        d["Enable"] = enable;
-                        d.Put(options1);
+                        instance["Enable"] = enable;
+                        instance.Put(options);
                         break;
                     }
 
-                    foreach (ManagementObject d in s1.Get())
+                    foreach (ManagementObject instance in searcher.Get())
                     {
-                        if (d["InstanceName"].ToString() == instanceName &&
-                            (bool)d["Enable"] == enable)
+                        if (instance["InstanceName"].ToString() == instanceName &&
+                            (bool)instance["Enable"] == enable)
                         {
                             System.Console.WriteLine("Success set Enable = {0}", enable);
                             succeeded = true;
